@@ -2,8 +2,6 @@ using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Il2CppInterop.Runtime.InteropTypes.Fields;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using System.Linq;
 using System.Runtime.CompilerServices;
