@@ -98,7 +98,8 @@ public static class Start {
         if (Object.FindObjectOfType<WorldManager>() == null) BuildWorld();
         NetworkServer.active = NetworkClient.isConnected = true;
         Object.FindObjectOfType<HouseNetworkManager>()!.OnStartServer();
-        foreach (var prop in Object.FindObjectsOfType<Prop>(true)) NetworkServer.Spawn(prop.gameObject);
+        foreach (var prop in Object.FindObjectsOfType<Prop>(true))
+            if (prop.GetComponent<NetworkIdentity>()!.netId == 0) NetworkServer.Spawn(prop.gameObject);
         var host = Join("localhost");
         host.hands.heldProp = heldProp;
         WorldManager.localPlayerCharacter = host;
