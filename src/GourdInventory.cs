@@ -1,10 +1,8 @@
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace CyvoLor.RandomSpawnTest;
 
