@@ -30,7 +30,7 @@ public sealed class Plugin : BasePlugin {
         // only if spawning succeeded.
         harmony.Patch(
             AccessTools.Method(typeof(Mirror.NetworkServer), nameof(Mirror.NetworkServer.AddPlayerForConnection),
-                new[] { typeof(Mirror.NetworkConnectionToClient), typeof(UnityEngine.GameObject) }),
+                new[] { typeof(Mirror.NetworkConnectionToClient), typeof(GameObject) }),
             prefix: new HarmonyMethod(typeof(SpawnPatch), nameof(SpawnPatch.Before)),
             postfix: new HarmonyMethod(typeof(SpawnPatch), nameof(SpawnPatch.After)));
         // Each new server session resets state, so the mod must be enabled again after rehosting.
@@ -64,7 +64,7 @@ internal static class SpawnPatch {
         if (SpawnMenu.Instance != null) SpawnMenu.Instance.Status = "Enable before players join.";
     }
 
-    internal static void Before(Mirror.NetworkConnectionToClient conn, UnityEngine.GameObject player, out string? __state) {
+    internal static void Before(Mirror.NetworkConnectionToClient conn, GameObject player, out string? __state) {
         __state = null;
         // Only a listening server's player characters are handled; without listening (dontListen),
         // spawns stay native.
