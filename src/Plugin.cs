@@ -120,7 +120,7 @@ public sealed class SpawnMenu : MonoBehaviour {
         using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("IslandBorder.json")
             ?? throw new InvalidOperationException("Bundled island border missing.");
         using var reader = new StreamReader(stream);
-        var points = JsonSerializer.Deserialize<float[][]>(reader.ReadToEnd())!;
+        var points = JsonSerializer.Deserialize<float[][]>(reader.ReadToEnd());
         // At least four points are needed; Pick refuses borders with fewer.
         if (points == null || points.Length < 4) throw new InvalidOperationException("Bundled island border invalid.");
         foreach (var p in points) {
