@@ -221,7 +221,7 @@ public sealed class SpawnMenu : MonoBehaviour {
         // At most 256 random tries; candidates outside the polygon are wasted samples.
         for (int i = 0; i < 256; i++) {
             var p = new Vector3(UnityEngine.Random.Range(minX, maxX), top, UnityEngine.Random.Range(minZ, maxZ));
-            if (!Inside(p) || !Physics.Raycast(p, Vector3.down, out var hit, top - floor, -1, QueryTriggerInteraction.Ignore)) continue;
+            if (!Inside(p) || !Physics.Raycast(p, Vector3.down, out var hit, top - floor, Physics.AllLayers, QueryTriggerInteraction.Ignore)) continue;
             var collider = hit.collider;
             // Ground is rejected if steeper than about 32 degrees (normal.y below .85), within 0.5
             // of the water surface, or moving.
@@ -238,7 +238,7 @@ public sealed class SpawnMenu : MonoBehaviour {
             p = hit.point + Vector3.up * .15f;
             // Reject arches and other solid clearance above the capsule.
             if (Physics.CheckCapsule(p + Vector3.up * .3f, p + Vector3.up * 1.35f, .28f,
-                -1, QueryTriggerInteraction.Ignore))
+                Physics.AllLayers, QueryTriggerInteraction.Ignore))
                 continue;
 
             target = p;

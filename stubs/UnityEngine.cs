@@ -101,6 +101,7 @@ public struct RaycastHit {
 
 // Every box counts: the stand-in has no layers or triggers.
 public static class Physics {
+    public const int AllLayers = -1;
     public static void SyncTransforms() { }
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) {
