@@ -47,7 +47,7 @@ public static class Start {
         PlayerLoop.Run(key, click);
     }
 
-    private static GameObject Make(string name, Vector3 at, Vector3 size = default) {
+    public static GameObject Make(string name, Vector3 at, Vector3 size = default) {
         var obj = new GameObject(name);
         obj.transform.position = at;
         if (size.y > 0) {

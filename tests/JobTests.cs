@@ -150,11 +150,8 @@ public sealed class JobTests {
         Assert.Contains("save: gourd-1, gourd-2, late-gourd" + Environment.NewLine, Run("save"));
     }
 
-    private static GameObject Strip(string name, float fromX, float toX, float top, float bottom = 2) {
-        var box = new GameObject(name).AddComponent<BoxCollider>();
-        (box.center, box.size) = (new((fromX + toX) / 2, (top + bottom) / 2, 0), new(toX - fromX, top - bottom, 100));
-        return box.gameObject;
-    }
+    private static GameObject Strip(string name, float fromX, float toX, float top, float bottom = 2) =>
+        Start.Make(name, new((fromX + toX) / 2, bottom, 0), new(toX - fromX, top - bottom, 100));
 
     [Fact]
     public void SafeGroundIsFlatOpenIslandGroundInsideTheBorder() {
